@@ -1,8 +1,6 @@
 using System.Windows.Forms;
 
-using LanvoTec.Marc;
 using LanvoTec.MarcDom;
-using LanvoTec.Script;
 using dp2Batch;
 using LanvoTec.Text;
 
@@ -11,6 +9,8 @@ using LanvoTec.Text;
 /// </summary>
 public class __filter : FilterItem
 {
+    public static int j = 0;
+
     /// <summary>
     /// Filled from the owning document in PreInitial, so it is null until PreInitial has run; each
     /// nested item keeps its own copy.
