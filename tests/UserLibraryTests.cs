@@ -103,8 +103,6 @@ public class UserLibraryTests
         Assert.NotNull(dave);
         Assert.True(Directory.Exists(Base + "/dave/data"));
         Assert.Same(dave, info.m_userList.VerifyUser("dave", "dpw", out strError));
-        UserInfoItem listed = (UserInfoItem)info.m_userList.listUserInfo("dave")[0];
-        Assert.Equal(dave.m_strUserDir, LanvoTec.IO.PathUtil.MergePath(Base, listed.RootDir));
 
         Assert.Null(info.m_userList.CreateUser(Info("alice", "x", "a2"), out strError));
         Assert.Contains("alice", strError);
@@ -126,6 +124,12 @@ public class UserLibraryTests
         Assert.True(File.Exists(Base + "/alice2/data/f.txt"));
         Assert.False(Directory.Exists(Base + "/alice"));
         Assert.Equal(5, alice.m_lCurrentFileSize);
+
+        // the RootDir that listUserInfo gives names the same folder: nothing moves
+        UserInfoItem listed = (UserInfoItem)info.m_userList.listUserInfo("alice")[0];
+        Assert.Equal(0, info.m_userList.ChangeUser(listed, false, out strError));
+        Assert.Equal("", strError);
+        Assert.Equal(Base + "/alice2", alice.m_strUserDir);
 
         Assert.Equal(-1, info.m_userList.ChangeUser(Info("nobody", "x", ""), true, out strError));
         Assert.Contains("nobody", strError);
