@@ -38,13 +38,10 @@ namespace LanvoTec.MarcDom
             item.PreInitial();
             item.OnBegin();
 
-            XmlNodeList all = this.Dom.DocumentElement.SelectNodes("descendant::*");
             foreach (XmlElement child in node.SelectNodes("*"))
             {
-                // 类名中的序号是元素在定义中的顺序号，从 1 开始
-                int nIndex = 1;
-                while (all[nIndex - 1] != child)
-                    nIndex++;
+                // 类名中的序号是元素在定义中的顺序号，从 1 开始 (根元素之后，它前面的元素个数加一)
+                int nIndex = child.SelectNodes("preceding::* | ancestor::*").Count;
                 string strChildName = strClassName + "+__" + child.Name + nIndex;
 
                 if (child.Name == "record")
