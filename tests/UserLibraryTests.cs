@@ -125,6 +125,12 @@ public class UserLibraryTests
         Assert.False(Directory.Exists(Base + "/alice"));
         Assert.Equal(5, alice.m_lCurrentFileSize);
 
+        // a folder that is there already can't take the move: the user stays where it was
+        Directory.CreateDirectory(Base + "/taken/data");
+        Assert.Equal(-1, info.m_userList.ChangeUser(Info("alice", "new", "/taken"), false, out strError));
+        Assert.NotEqual("", strError);
+        Assert.Equal(Base + "/alice2", alice.m_strUserDir);
+
         // the RootDir that listUserInfo gives names the same folder: nothing moves
         UserInfoItem listed = (UserInfoItem)info.m_userList.listUserInfo("alice")[0];
         Assert.Equal(0, info.m_userList.ChangeUser(listed, false, out strError));
@@ -172,7 +178,7 @@ public class UserLibraryTests
     {
         GlobalInfo info = Load();
         string strError;
-        info.m_userList.CreateUser(Info("dave", "dpw", "dave"), out strError);
+        info.m_userList.CreateUser(Info("dave & \"co\"", "dpw", "dave"), out strError);
         info.m_userList.GetUser("carol").m_strUserDir = "";
         info.Save(m_strDir + "/saved.xml");
 
@@ -185,8 +191,8 @@ public class UserLibraryTests
         Assert.Equal("manager", alice.m_strRights);
         Assert.Equal(Base + "/alice", alice.m_strUserDir);
         Assert.Equal("/a.txt", ((TaskInfoItem)Assert.Single(alice.listTaskInfo())).targetFilePath);
-        Assert.NotNull(again.m_userList.VerifyUser("dave", "dpw", out strError));
-        Assert.Equal(300, again.m_userList.GetUser("dave").m_lQuota);
+        Assert.NotNull(again.m_userList.VerifyUser("dave & \"co\"", "dpw", out strError));
+        Assert.Equal(300, again.m_userList.GetUser("dave & \"co\"").m_lQuota);
         Assert.Equal(m_strDir + "/elsewhere/carol\\data", again.m_userList.GetUser("carol").m_strDataDir);
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections;
+using System.Security;
 using System.Threading;
 using System.Xml;
 
@@ -166,11 +167,11 @@ namespace LanvoTec.FileWsServer
         public string GetAttribXml()
         {
             string strResult = "";
-            strResult += " name=\"" + this.m_strUserName + "\"\r\n";
-            strResult += " password=\"" + this.m_strPassword + "\"\r\n";
+            strResult += " name=\"" + SecurityElement.Escape(this.m_strUserName) + "\"\r\n";
+            strResult += " password=\"" + SecurityElement.Escape(this.m_strPassword) + "\"\r\n";
 
-            strResult += " hostdir=\"" + this.m_strUserDir + "\"\r\n";
-            strResult += " rights=\"" + this.m_strRights + "\"\r\n";
+            strResult += " hostdir=\"" + SecurityElement.Escape(this.m_strUserDir) + "\"\r\n";
+            strResult += " rights=\"" + SecurityElement.Escape(this.m_strRights) + "\"\r\n";
 
             strResult += base.GetAttribXml();
 
@@ -302,7 +303,7 @@ namespace LanvoTec.FileWsServer
 
             strResult = "<root";
 
-            strResult += " basedir=\"" + this.m_strBaseDir + "\"\r\n";
+            strResult += " basedir=\"" + SecurityElement.Escape(this.m_strBaseDir) + "\"\r\n";
 
             strResult += ">\r\n";
 
@@ -328,33 +329,41 @@ namespace LanvoTec.FileWsServer
         {
             ArrayList nameList = new ArrayList();
 
-            for (int i = 0; i < this.Count; i++)
+            m_lock.AcquireReaderLock(GlobalInfo.m_nLockTimeout);
+            try
             {
-                UserInfoItem userInfo = new UserInfoItem();
-                User user = (User)this[i];
+                for (int i = 0; i < this.Count; i++)
+                {
+                    UserInfoItem userInfo = new UserInfoItem();
+                    User user = (User)this[i];
 
-                if (strUserName != "*")
-                {
-                    if (user.m_strUserName != strUserName)
-                        continue;
-                }
+                    if (strUserName != "*")
+                    {
+                        if (user.m_strUserName != strUserName)
+                            continue;
+                    }
 
-                userInfo.Copy(user, true);
-                if (this.m_strBaseDir == "" || user.m_strUserDir == "")
-                {
-                    userInfo.RootDir = "?";
-                }
-                else
-                {
-                    bool bRet = false;
-                    bRet = PathUtil.IsChildOrEqual(user.m_strUserDir,
-                        this.m_strBaseDir);
-                    if (bRet == true)
-                        userInfo.RootDir = user.m_strUserDir.Substring(this.m_strBaseDir.Length);
-                    else
+                    userInfo.Copy(user, true);
+                    if (this.m_strBaseDir == "" || user.m_strUserDir == "")
+                    {
                         userInfo.RootDir = "?";
+                    }
+                    else
+                    {
+                        bool bRet = false;
+                        bRet = PathUtil.IsChildOrEqual(user.m_strUserDir,
+                            this.m_strBaseDir);
+                        if (bRet == true)
+                            userInfo.RootDir = user.m_strUserDir.Substring(this.m_strBaseDir.Length);
+                        else
+                            userInfo.RootDir = "?";
+                    }
+                    nameList.Add(userInfo);
                 }
-                nameList.Add(userInfo);
+            }
+            finally
+            {
+                m_lock.ReleaseReaderLock();
             }
 
             return nameList;
@@ -443,7 +452,7 @@ namespace LanvoTec.FileWsServer
                             }
                         }
 
-                        if (bHasSame1 == false && bHasSame == false)
+                        if (bHasSame1 == false && bHasSame == false && user.m_strUserDir != "")
                         {
                             try
                             {
@@ -453,6 +462,7 @@ namespace LanvoTec.FileWsServer
                             catch (IOException ex)
                             {
                                 strErrorInfo = ex.Message;
+                                return -1;
                             }
                         }
                     }
@@ -571,7 +581,13 @@ namespace LanvoTec.FileWsServer
         {
             if (this.m_strFileName != "" && this.m_userList != null)
             {
-                this.Save(this.m_strFileName);
+                try
+                {
+                    this.Save(this.m_strFileName);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 
@@ -612,9 +628,10 @@ namespace LanvoTec.FileWsServer
             {
                 string strContent = "<?xml version='1.0' encoding='utf-8' ?>\r\n" + this.m_userList.GetXml();
 
-                StreamWriter sw = new StreamWriter(strFileName, false, System.Text.Encoding.UTF8);
-                sw.Write(strContent);
-                sw.Close();
+                using (StreamWriter sw = new StreamWriter(strFileName, false, System.Text.Encoding.UTF8))
+                {
+                    sw.Write(strContent);
+                }
             }
             finally
             {
