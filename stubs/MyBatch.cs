@@ -1,4 +1,4 @@
-// Stand-in for the MARC batch program (the host) that loads 002_part/src/__filter.cs:
+// Stand-in for the MARC batch program (the host) that loads src/__filter.cs:
 // only its batch object and filter document, with the members that the script uses.
 using LanvoTec.MarcDom;
 
