@@ -15,7 +15,7 @@ namespace LanvoTec.FileWs
         public string m_strClientFilePath = "";  // 客户端文件路径
         public string m_strTargetLogicPath = ""; // 服务器端目标逻辑路径
         public string m_strContentRange = "";    // 已经上载的范围
-        public long m_lFieSize = 0;              // 文件长度
+        public long m_lFileSize = 0;              // 文件长度
         public string m_strLastModifyTime = "";
         public string m_strLastActiveTime = "";
     }
@@ -61,7 +61,7 @@ namespace LanvoTec.FileWs
                 task.m_strClientFilePath = DomUtil.GetAttr(nodeTask, "clientfilepath");
                 task.m_strTargetLogicPath = DomUtil.GetAttr(nodeTask, "targetlogicpath");
                 task.m_strContentRange = DomUtil.GetAttr(nodeTask, "contentrange");
-                Int64.TryParse(DomUtil.GetAttr(nodeTask, "filesize"), out task.m_lFieSize);
+                Int64.TryParse(DomUtil.GetAttr(nodeTask, "filesize"), out task.m_lFileSize);
                 task.m_strLastModifyTime = DomUtil.GetAttr(nodeTask, "lastmodifytime");
                 task.m_strLastActiveTime = DomUtil.GetAttr(nodeTask, "lastactivetime");
                 list.Add(task);
@@ -85,7 +85,7 @@ namespace LanvoTec.FileWs
                 strResult += "<task clientfilepath=\"" + SecurityElement.Escape(task.m_strClientFilePath) + "\"";
                 strResult += " targetlogicpath=\"" + SecurityElement.Escape(task.m_strTargetLogicPath) + "\"";
                 strResult += " contentrange=\"" + SecurityElement.Escape(task.m_strContentRange) + "\"";
-                strResult += " filesize=\"" + task.m_lFieSize + "\"";
+                strResult += " filesize=\"" + task.m_lFileSize + "\"";
                 strResult += " lastmodifytime=\"" + SecurityElement.Escape(task.m_strLastModifyTime) + "\"";
                 strResult += " lastactivetime=\"" + SecurityElement.Escape(task.m_strLastActiveTime) + "\" />\r\n";
             }

@@ -106,7 +106,7 @@ namespace LanvoTec.FileWsServer
             this.sourceFilePath = task.m_strClientFilePath;
             this.targetFilePath = task.m_strTargetLogicPath;
             this.contentRange = task.m_strContentRange;
-            this.Length = task.m_lFieSize;
+            this.Length = task.m_lFileSize;
             this.lastModifyTime = task.m_strLastModifyTime;
             this.lastActiveTime = task.m_strLastActiveTime;
         }
